@@ -13,13 +13,6 @@ namespace LaserQuotingApp
     /// 保险柜条目。以 Id 命名的二进制密文寄存于 Vault 目录；
     /// 索引文件与单条目文件均为 AES 密文，密钥为应用内置的固定密钥。
     /// </summary>
-    public enum VaultItemKind
-    {
-        File,
-        Folder,
-        Text
-    }
-
     public sealed class VaultItem
     {
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
