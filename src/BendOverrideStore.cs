@@ -39,6 +39,8 @@ namespace LaserQuotingApp
         /// </summary>
         public int SchemaVersion { get; set; } = 1;
         public DateTime UpdatedAt { get; set; }
+        /// <summary>文件里缺少该列表时读取失败，导入校验据此拒收。</summary>
+        [JsonRequired]
         public List<DeductionOverride> Deductions { get; set; } = new();
     }
 

@@ -75,6 +75,7 @@ namespace LaserQuotingApp
                 var dir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LaserQuotingApp", "Vault");
+                Directory.CreateDirectory(dir);
                 return dir;
             }
         }
