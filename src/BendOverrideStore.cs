@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -52,14 +51,6 @@ namespace LaserQuotingApp
     {
         /// <summary>本程序能读写的最高文件版本。</summary>
         private const int SupportedSchemaVersion = 1;
-
-        private static readonly JsonSerializerOptions JsonOptions = new()
-        {
-            WriteIndented = true,
-            // 不把中文操作人 / 备注转成 \uXXXX
-            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            PropertyNameCaseInsensitive = true
-        };
 
         private static List<DeductionOverride>? _overrides;
 
@@ -131,7 +122,7 @@ namespace LaserQuotingApp
                     UpdatedAt = DateTime.Now,
                     Deductions = Overrides
                 };
-                AppPaths.WriteAtomic(path, JsonSerializer.Serialize(file, JsonOptions));
+                AppPaths.WriteAtomic(path, JsonSerializer.Serialize(file, GlobalDatabase.JsonOptions));
                 failure = string.Empty;
                 return true;
             }
@@ -152,7 +143,7 @@ namespace LaserQuotingApp
             BendOverrideFile? file;
             try
             {
-                file = JsonSerializer.Deserialize<BendOverrideFile>(File.ReadAllText(path), JsonOptions);
+                file = JsonSerializer.Deserialize<BendOverrideFile>(File.ReadAllText(path), GlobalDatabase.JsonOptions);
             }
             catch (Exception ex)
             {
@@ -202,7 +193,7 @@ namespace LaserQuotingApp
             try
             {
                 if (!File.Exists(AppPaths.BendOverrides)) return new List<DeductionOverride>();
-                var file = JsonSerializer.Deserialize<BendOverrideFile>(File.ReadAllText(AppPaths.BendOverrides), JsonOptions);
+                var file = JsonSerializer.Deserialize<BendOverrideFile>(File.ReadAllText(AppPaths.BendOverrides), GlobalDatabase.JsonOptions);
                 return file?.Deductions != null && file.SchemaVersion <= SupportedSchemaVersion
                     ? file.Deductions
                     : new List<DeductionOverride>();

@@ -1,18 +1,10 @@
 using System.IO;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace LaserQuotingApp
 {
     public static class BoardPresetStore
     {
-        private static readonly JsonSerializerOptions JsonOptions = new()
-        {
-            WriteIndented = true,
-            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            PropertyNameCaseInsensitive = true
-        };
-
         /// <summary>当前板型预设；没读到文件时为 3000 × 1500、0 工时、无备注。</summary>
         public static BoardPreset Current { get; private set; } = new();
 
@@ -25,7 +17,7 @@ namespace LaserQuotingApp
                     return;
                 }
 
-                Current = JsonSerializer.Deserialize<BoardPreset>(File.ReadAllText(AppPaths.BoardPresets), JsonOptions) ?? Current;
+                Current = JsonSerializer.Deserialize<BoardPreset>(File.ReadAllText(AppPaths.BoardPresets), GlobalDatabase.JsonOptions) ?? Current;
             }
             catch
             {
@@ -38,7 +30,7 @@ namespace LaserQuotingApp
             Current = preset;
             try
             {
-                AppPaths.WriteAtomic(AppPaths.BoardPresets, JsonSerializer.Serialize(preset, JsonOptions));
+                AppPaths.WriteAtomic(AppPaths.BoardPresets, JsonSerializer.Serialize(preset, GlobalDatabase.JsonOptions));
             }
             catch
             {

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace LaserQuotingApp
@@ -15,13 +14,6 @@ namespace LaserQuotingApp
     /// </summary>
     public static class DongleKeyStore
     {
-        private static readonly JsonSerializerOptions JsonOptions = new()
-        {
-            WriteIndented = true,
-            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            PropertyNameCaseInsensitive = true
-        };
-
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(3) };
 
         /// <summary>登记（或替换）一把狗的凭据并立即落盘。</summary>
@@ -29,7 +21,7 @@ namespace LaserQuotingApp
         {
             DongleKeyFile file = Read();
             file.Dongles[hid.ToString()] = credential;
-            AppPaths.WriteAtomic(AppPaths.DongleKeys, JsonSerializer.Serialize(file, JsonOptions));
+            AppPaths.WriteAtomic(AppPaths.DongleKeys, JsonSerializer.Serialize(file, GlobalDatabase.JsonOptions));
         }
 
         public static bool TryGetCredential(uint hid, [MaybeNullWhen(false)] out DongleCredential credential)
@@ -51,7 +43,7 @@ namespace LaserQuotingApp
                 using HttpResponseMessage response = Http.Send(request);
                 if (response.StatusCode != HttpStatusCode.OK) return false;
                 using var reader = new StreamReader(response.Content.ReadAsStream());
-                DongleCredential? credential = JsonSerializer.Deserialize<DongleCredential>(reader.ReadToEnd(), JsonOptions);
+                DongleCredential? credential = JsonSerializer.Deserialize<DongleCredential>(reader.ReadToEnd(), GlobalDatabase.JsonOptions);
                 if (string.IsNullOrWhiteSpace(credential?.ApiKey)) return false;
                 Register(hid, credential);
                 return true;
@@ -68,7 +60,7 @@ namespace LaserQuotingApp
             try
             {
                 return File.Exists(AppPaths.DongleKeys)
-                    ? JsonSerializer.Deserialize<DongleKeyFile>(File.ReadAllText(AppPaths.DongleKeys), JsonOptions) ?? new DongleKeyFile()
+                    ? JsonSerializer.Deserialize<DongleKeyFile>(File.ReadAllText(AppPaths.DongleKeys), GlobalDatabase.JsonOptions) ?? new DongleKeyFile()
                     : new DongleKeyFile();
             }
             catch

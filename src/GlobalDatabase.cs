@@ -14,7 +14,7 @@ public static class GlobalDatabase
     /// <summary>
     /// Case-insensitive property names let files with differently cased keys still load.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         // 不把中文等转成 \uXXXX

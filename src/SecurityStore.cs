@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace LaserQuotingApp
@@ -15,13 +14,6 @@ namespace LaserQuotingApp
         private const int SaltBytes = 16;
         private const int HashBytes = 32;
         private const int Iterations = 100_000;
-
-        private static readonly JsonSerializerOptions JsonOptions = new()
-        {
-            WriteIndented = true,
-            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            PropertyNameCaseInsensitive = true
-        };
 
         public static bool IsInitialized => Read() is { } file && IsSet(file);
 
@@ -56,7 +48,7 @@ namespace LaserQuotingApp
                     Hash = Convert.ToBase64String(Derive(newCode, salt)),
                     LastResetTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 };
-                AppPaths.WriteAtomic(AppPaths.Security, JsonSerializer.Serialize(file, JsonOptions));
+                AppPaths.WriteAtomic(AppPaths.Security, JsonSerializer.Serialize(file, GlobalDatabase.JsonOptions));
                 return true;
             }
             catch
@@ -76,7 +68,7 @@ namespace LaserQuotingApp
             try
             {
                 return File.Exists(AppPaths.Security)
-                    ? JsonSerializer.Deserialize<SecurityFile>(File.ReadAllText(AppPaths.Security), JsonOptions)
+                    ? JsonSerializer.Deserialize<SecurityFile>(File.ReadAllText(AppPaths.Security), GlobalDatabase.JsonOptions)
                     : null;
             }
             catch
