@@ -29,10 +29,10 @@ namespace LaserQuotingApp
             InputText = effectiveValue.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
-        public bool IsValid => double.TryParse(InputText, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
-                               && double.IsFinite(v) && v > 0;
-
+        /// <summary>按不变区域性解析的录入值，解析不了为 0。</summary>
         public double ParsedValue => double.TryParse(InputText, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+
+        public bool IsValid => double.IsFinite(ParsedValue) && ParsedValue > 0;
 
         public bool IsOutOfTolerance => IsValid && Math.Abs(ParsedValue - FactoryValue) > FactoryValue * Tolerance;
 

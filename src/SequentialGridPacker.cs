@@ -16,14 +16,13 @@ namespace LaserQuotingApp
         private sealed class Region
         {
             public int Sheet;
-            public double Left, Top, Right, Bottom;
+            public double Left, Right, Bottom;
             public double CursorX, RowTop, RowHeight;
 
             public Region(int sheet, double left, double top, double width, double height)
             {
                 Sheet = sheet;
                 Left = left;
-                Top = top;
                 Right = left + width;
                 Bottom = top + height;
                 CursorX = left;
