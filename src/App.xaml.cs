@@ -82,7 +82,9 @@ namespace LaserQuotingApp
             {
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
             };
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             _ = renewal.ShowDialog();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
 
             return ViKeyManager.TryGetLicenseStatus(out _, out bool isStillValid, out _) && isStillValid;
         }
