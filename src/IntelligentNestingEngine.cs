@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using netDxf;
@@ -47,16 +48,23 @@ namespace LaserQuotingApp
             var packResult = SequentialGridPacker.Pack(
                 geometries, boardLength, boardWidth, spacing, margin, manualOverrides);
 
-            // Parts are matched to placements only by name. Parts sharing a name are totalled
-            // using the first geometry's counts, and placements without a name are left out of the
-            // net-area and cut-length totals.
+            // Parts are matched to placements only by name. Parts sharing a name take that name's
+            // placements in turn, each up to its own quantity and the last one the rest, so no
+            // placement is counted twice; placements without a name are left out of the net-area
+            // and cut-length totals.
             var placedCountByName = packResult.PlacedRects
                 .Where(r => r.PartName != null)
                 .GroupBy(r => r.PartName!)
                 .ToDictionary(g => g.Key, g => g.Count());
 
-            int PlacedCountOf(string? name) =>
-                name != null && placedCountByName.TryGetValue(name, out var count) ? count : 0;
+            int PlacedCountOf(PartGeometry g)
+            {
+                if (g.Name == null || !placedCountByName.TryGetValue(g.Name, out var left)) return 0;
+                int taken = ReferenceEquals(geometries.FindLast(o => o.Name == g.Name), g) ? left : Math.Min(g.Quantity, left);
+                placedCountByName[g.Name] = left - taken;
+                return taken;
+            }
+            var placedCounts = geometries.ToDictionary(g => g, PlacedCountOf);
 
             double totalRectArea = packResult.PlacedRects
                 .Sum(r => r.Width * r.Height);
@@ -76,9 +84,9 @@ namespace LaserQuotingApp
                 HasOversizedPart = packResult.HasOversizedPart,
                 PartGeometries = geometryByName,
                 Shortfalls = packResult.Shortfalls,
-                TotalNetArea = geometries.Sum(g => g.NetArea * PlacedCountOf(g.Name)),
+                TotalNetArea = geometries.Sum(g => g.NetArea * placedCounts[g]),
                 TotalRectArea = totalRectArea,
-                TotalLength = geometries.Sum(g => g.CutLengthMeters * PlacedCountOf(g.Name)),
+                TotalLength = geometries.Sum(g => g.CutLengthMeters * placedCounts[g]),
                 TotalParts = packResult.PlacedRects.Count,
                 StrategyName = manualApplied ? "顺序网格阵列 + 手动排版" : "顺序网格阵列"
             };
@@ -615,13 +623,9 @@ namespace LaserQuotingApp
                 {
                     var vertices = poly.Vertexes.ToList();
                     for (int i = 0; i < vertices.Count - 1; i++)
-                        lines.Add(new Tuple<PointD, PointD>(
-                            new PointD(vertices[i].Position.X, vertices[i].Position.Y),
-                            new PointD(vertices[i + 1].Position.X, vertices[i + 1].Position.Y)));
+                        AddPolylineSegment(lines, vertices[i], vertices[i + 1]);
                     if (poly.IsClosed && vertices.Count > 0)
-                        lines.Add(new Tuple<PointD, PointD>(
-                            new PointD(vertices.Last().Position.X, vertices.Last().Position.Y),
-                            new PointD(vertices.First().Position.X, vertices.First().Position.Y)));
+                        AddPolylineSegment(lines, vertices.Last(), vertices.First());
                 }
             }
 
@@ -655,20 +659,50 @@ namespace LaserQuotingApp
                 }
                 // A closed chain comes back to its start, so the last point is dropped to avoid a
                 // doubled vertex.
-                if (path.Count > 2
+                bool closed = path.Count > 2
                     && Math.Abs(path[0].x - path[path.Count - 1].x) < tol
-                    && Math.Abs(path[0].y - path[path.Count - 1].y) < tol)
+                    && Math.Abs(path[0].y - path[path.Count - 1].y) < tol;
+                if (closed)
                     path.RemoveAt(path.Count - 1);
-                // Open chains and chains that fold back on themselves have zero area and are left
-                // out of the contours.
-                if (Clipper.Area(path) != 0) paths.Add(path);
+                // Open chains, and closed chains that fold back on themselves with zero area, are
+                // left out of the contours.
+                if (closed && Clipper.Area(path) != 0) paths.Add(path);
             }
             return paths;
+        }
+
+        /// <summary>多段线的一段：凸度为 0 是直线；否则是圆弧，凸度 = tan(圆心角/4)，正值逆时针，同样细分为 36 段。</summary>
+        private static void AddPolylineSegment(List<Tuple<PointD, PointD>> lines, Polyline2DVertex from, Polyline2DVertex to)
+        {
+            var start = new PointD(from.Position.X, from.Position.Y);
+            var end = new PointD(to.Position.X, to.Position.Y);
+            if (from.Bulge == 0)
+            {
+                lines.Add(new Tuple<PointD, PointD>(start, end));
+                return;
+            }
+            // 圆心在弦中点沿左法线偏移 弦长·(1−b²)/(4b) 处。
+            double k = (1 - from.Bulge * from.Bulge) / (4 * from.Bulge);
+            double cx = (start.x + end.x) / 2 - (end.y - start.y) * k;
+            double cy = (start.y + end.y) / 2 + (end.x - start.x) * k;
+            double radius = Math.Sqrt(Math.Pow(start.x - cx, 2) + Math.Pow(start.y - cy, 2));
+            double startRad = Math.Atan2(start.y - cy, start.x - cx);
+            double sweepRad = 4 * Math.Atan(from.Bulge);
+            int segments = 36;
+            var prev = start;
+            for (int i = 1; i <= segments; i++)
+            {
+                double ang = startRad + sweepRad * i / segments;
+                var pt = i == segments ? end : new PointD(cx + radius * Math.Cos(ang), cy + radius * Math.Sin(ang));
+                lines.Add(new Tuple<PointD, PointD>(prev, pt));
+                prev = pt;
+            }
         }
 
         /// <summary>
         /// AutoCAD 图纸清洗：只保留真正的几何切割线，
         /// 拦截标注 / 文字 / 填充图层与各类标题栏，并对精确重叠图元去重。
+        /// 图纸缺失、被占用或格式损坏时抛 InvalidDataException（消息带文件名与原因）。
         /// </summary>
         public static List<EntityObject> WashDxf(string dxfPath)
         {
@@ -676,7 +710,7 @@ namespace LaserQuotingApp
             try
             {
                 var dxf = DxfDocument.Load(dxfPath);
-                if (dxf == null) return list;
+                if (dxf == null) throw new InvalidDataException("不是有效的 DXF 图纸");
 
                 var signatures = new HashSet<string>();
                 foreach (var ent in dxf.Entities.All)
@@ -729,7 +763,11 @@ namespace LaserQuotingApp
                     list.Add(ent);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // 读不出的图纸要报出来，不能让零件悄悄从套排与报价里消失。
+                throw new InvalidDataException($"{Path.GetFileName(dxfPath)} 读取失败：{ex.Message}", ex);
+            }
             return list;
         }
 

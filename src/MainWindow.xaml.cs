@@ -100,7 +100,16 @@ namespace LaserQuotingApp
             foreach (string path in dialog.FileNames)
             {
                 var item = new PartUIItem { FilePath = path, Name = Path.GetFileNameWithoutExtension(path), Quantity = 1 };
-                PartGeometry? geometry = IntelligentNestingEngine.BuildPartGeometry(item);
+                PartGeometry? geometry;
+                try
+                {
+                    geometry = IntelligentNestingEngine.BuildPartGeometry(item);
+                }
+                catch (InvalidDataException ex)
+                {
+                    failed.Add(ex.Message);
+                    continue;
+                }
                 if (geometry == null)
                 {
                     failed.Add(Path.GetFileName(path));
@@ -215,6 +224,11 @@ namespace LaserQuotingApp
                     $"附加费 ￥{quote.ExtraFeeCost:0.00} · 废料抵扣 ￥{quote.ScrapDeduction:0.00}\n" +
                     $"总价 ￥{quote.FinalPrice:0.00} · 平均单价 ￥{quote.AverageUnitPrice:0.00} · 排版策略：{nesting.StrategyName}";
                 GridReport.ItemsSource = QuoteCalculator.BuildReport(quote, nesting);
+            }
+            catch (InvalidDataException ex)
+            {
+                // 导入后图纸被移走、占用或改坏：报出来，不拿缺了零件的结果报价。
+                MessageBox.Show(this, ex.Message, "无法计算报价", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {

@@ -48,6 +48,8 @@ public partial class MaterialDensityDialog : Window
     private ICollectionView? _view;
     private string _keyword = string.Empty;
     private bool _persistFailed;
+    /// <summary>本机库文件在却读不出（被占用 / 有坏记录）：本次只用内置表，不写盘。</summary>
+    private bool _fileUnreadable;
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -84,13 +86,14 @@ public partial class MaterialDensityDialog : Window
         TxtSearch.Focus();
     }
 
-    /// <summary>优先读本机密度库（AppPaths.CustomDensity）；文件不存在 / 损坏 /
-    /// 版本不兼容 / 没有有效记录时退回内置标准库，并立即写盘。</summary>
+    /// <summary>优先读本机密度库（AppPaths.CustomDensity）；文件不存在 /
+    /// 版本不兼容 / 没有有效记录时退回内置标准库，并立即写盘；文件读不出（被占用 / 损坏）时
+    /// 提示原因、退回内置标准库，但不写盘，免得盖掉用户的自定义与删除。</summary>
     private void LoadLibrary()
     {
         // A file with no usable records counts the same as a missing one, so the built-in table
         // replaces it and is written back over it.
-        List<DensityEntry>? fromFile = ReadLibraryFile();
+        List<DensityEntry>? fromFile = ReadLibraryFile(out string? readError);
         if (fromFile is { Count: > 0 })
         {
             foreach (DensityEntry entry in fromFile) _library.Add(entry);
@@ -99,15 +102,25 @@ public partial class MaterialDensityDialog : Window
 
         List<DensityEntry> standard = BuildStandardLibrary();
         foreach (DensityEntry entry in standard) _library.Add(entry);
+        if (readError != null)
+        {
+            _fileUnreadable = true;
+            _persistFailed = true;
+            MessageBox.Show("本机密度库读取失败，本次显示内置标准库，改动不会保存：\n" + readError,
+                "材质密度库", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         SaveLibrary();
     }
 
     /// <summary>读本地密度库：
-    /// · 文件不存在 / 读取异常 / 反序列化回 null / Materials 为 null → null
+    /// · 文件不存在 / 反序列化回 null / Materials 为 null → null
+    /// · 读取异常（被占用 / 记录损坏）→ null，原因写入 error
     /// · schemaVersion &gt; LibrarySchemaVersion（未来格式）→ null
     /// · 空名 / 非正密度的记录丢弃，其余记录原样返回。</summary>
-    private static List<DensityEntry>? ReadLibraryFile()
+    private static List<DensityEntry>? ReadLibraryFile(out string? error)
     {
+        error = null;
         try
         {
             if (!File.Exists(AppPaths.CustomDensity)) return null;
@@ -125,7 +138,11 @@ public partial class MaterialDensityDialog : Window
                        .Where(IsUsableMaterial)
                        .ToList();
         }
-        catch { return null; }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return null;
+        }
     }
 
     /// <summary>
@@ -139,6 +156,7 @@ public partial class MaterialDensityDialog : Window
 
     private void SaveLibrary()
     {
+        if (_fileUnreadable) return;
         try
         {
             var file = new DensityLibraryFile

@@ -118,8 +118,8 @@ namespace LaserQuotingApp
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // 回车 = 触发主按钮关闭（取消）
-            if (e.Key == Key.Enter)
+            // 正文框里回车是换行；其余位置回车 = 触发主按钮关闭（取消）
+            if (e.Key == Key.Enter && !TxtContent.IsKeyboardFocusWithin)
             {
                 DialogResult = false;
                 e.Handled = true;

@@ -98,9 +98,10 @@ namespace LaserQuotingApp
                 var plain = DecryptBytes(key, cipher);
                 return JsonSerializer.Deserialize<VaultIndex>(plain) ?? new VaultIndex();
             }
-            catch
+            catch (Exception ex)
             {
-                return new VaultIndex();
+                // 读不出的索引不能当成空的：否则下一次增删会用空索引盖掉全部条目。
+                throw new InvalidDataException("加密空间索引读取失败：" + ex.Message, ex);
             }
         }
 

@@ -24,8 +24,17 @@ public partial class VaultWindow : Window
         Loaded += (_, _) =>
         {
             // The index is loaded only once the window is shown, so _index stays null until Loaded
-            // runs.
-            _index = VaultStore.LoadIndex(_key);
+            // runs. An unreadable index closes the window, so nothing is written over it.
+            try
+            {
+                _index = VaultStore.LoadIndex(_key);
+            }
+            catch (InvalidDataException ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                Close();
+                return;
+            }
             RefreshList();
         };
 
@@ -171,8 +180,7 @@ public partial class VaultWindow : Window
             // Extraction goes into a new subfolder named after the entry, not straight into the
             // chosen folder.
             var targetFolder = Path.Combine(dlg.FolderName, item.DisplayName);
-            VaultStore.ExtractItem(_key, item, targetFolder);
-            System.Windows.MessageBox.Show($"已取出到：\n{targetFolder}", "完成", MessageBoxButton.OK, MessageBoxImage.Information);
+            ExtractAndReport(item, targetFolder);
             return;
         }
 
@@ -186,8 +194,22 @@ public partial class VaultWindow : Window
         {
             return;
         }
-        VaultStore.ExtractItem(_key, item, save.FileName);
-        System.Windows.MessageBox.Show($"已取出到：\n{save.FileName}", "完成", MessageBoxButton.OK, MessageBoxImage.Information);
+        ExtractAndReport(item, save.FileName);
+    }
+
+    /// <summary>取出并提示结果；目标不可写或被占用时报错，同添加时一样不让异常冲出点击事件。</summary>
+    private void ExtractAndReport(VaultItem item, string destPath)
+    {
+        try
+        {
+            VaultStore.ExtractItem(_key, item, destPath);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"操作失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        System.Windows.MessageBox.Show($"已取出到：\n{destPath}", "完成", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void BtnDelete_Click(object sender, RoutedEventArgs e)

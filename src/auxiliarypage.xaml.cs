@@ -433,6 +433,13 @@ namespace LaserQuotingApp
             TuneOverlay.Visibility = Visibility.Collapsed;
         }
 
+        // 改了任何录入值，之前的偏差确认作废，再保存要重新确认。
+        private void TuneInput_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            _toleranceAcknowledged = false;
+            btnTuneSave.Content = "保存并生效";
+        }
+
         private void BtnTuneSave_Click(object sender, RoutedEventArgs e)
         {
             string dieName = cmbTuneDie.SelectedItem as string;
@@ -791,10 +798,10 @@ namespace LaserQuotingApp
 
         private static bool TryParseNumber(string text, out double value)
         {
-            // The current culture is tried first, then the invariant culture, so "1.5" parses on
-            // comma-decimal systems. NumberStyles.Any also accepts group separators and currency
-            // symbols.
-            if (double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+            // The current culture is tried first, without group separators, so a comma-decimal
+            // system does not read the dot of "1.5" as one; the invariant culture then parses it.
+            // NumberStyles.Any there also accepts group separators and currency symbols.
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value))
             {
                 return true;
             }

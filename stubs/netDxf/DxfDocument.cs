@@ -93,9 +93,10 @@ namespace netDxf
             double x = 0;
             foreach (var (code, value) in groups)
             {
-                double number = code is 10 or 20 or 70 ? double.Parse(value, CultureInfo.InvariantCulture) : 0;
+                double number = code is 10 or 20 or 42 or 70 ? double.Parse(value, CultureInfo.InvariantCulture) : 0;
                 if (code == 10) x = number;
                 else if (code == 20) poly.Vertexes.Add(new Polyline2DVertex { Position = new Vector2(x, number) });
+                else if (code == 42 && poly.Vertexes.Count > 0) poly.Vertexes[^1].Bulge = number;
                 else if (code == 70) poly.IsClosed = ((int)number & 1) != 0;
             }
             return poly;

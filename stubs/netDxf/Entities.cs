@@ -37,6 +37,8 @@ namespace netDxf.Entities
     public class Polyline2DVertex
     {
         public Vector2 Position { get; set; }
+        /// <summary>到下一顶点这段的凸度 tan(θ/4)：0 为直线，正值逆时针。</summary>
+        public double Bulge { get; set; }
     }
 
     // 以下图元只用到图层，清洗时整类剔除。

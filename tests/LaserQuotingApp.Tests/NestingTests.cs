@@ -42,6 +42,39 @@ namespace LaserQuotingApp.Tests
         }
 
         [Fact]
+        public void PolylineBulgesAreCutAsArcs()
+        {
+            // 两个顶点、凸度都为 1 的闭合多段线是两段半圆，合成半径 10 的整圆。
+            string path = TestFiles.WriteDxf(TestFiles.Entity("LWPOLYLINE", "0", (70, 1), (10, 0), (20, 0), (42, 1), (10, 20), (20, 0), (42, 1)));
+            try
+            {
+                PathD circle = Assert.Single(IntelligentNestingEngine.ConvertDxfToClipperPolygons(path));
+                Assert.Equal(0.5 * 72 * 100 * Math.Sin(2 * Math.PI / 72), Math.Abs(Clipper.Area(circle)), 6);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void MissingOrMalformedDxfIsReportedNotDropped()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
+            Assert.Contains(Path.GetFileName(missing), Assert.Throws<InvalidDataException>(() => IntelligentNestingEngine.ConvertDxfToClipperPolygons(missing)).Message);
+
+            string malformed = TestFiles.WriteDxf("0\nLINE\n8\n0\n1O\n0\n");
+            try
+            {
+                Assert.Throws<InvalidDataException>(() => IntelligentNestingEngine.ConvertDxfToClipperPolygons(malformed));
+            }
+            finally
+            {
+                File.Delete(malformed);
+            }
+        }
+
+        [Fact]
         public void GridFillsOneSheetThenOverflowsToTheNext()
         {
             // 可用区 980 × 480，100 × 50 加 10 间距：每行 9 件、共 8 行。

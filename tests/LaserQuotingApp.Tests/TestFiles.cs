@@ -25,7 +25,7 @@ namespace LaserQuotingApp.Tests
         public static string Rectangle(double x, double y, double w, double h)
             => Entity("LWPOLYLINE", "0", (70, 1), (10, x), (20, y), (10, x + w), (20, y), (10, x + w), (20, y + h), (10, x), (20, y + h));
 
-        private static string Entity(string type, string layer, params (int Code, double Value)[] groups)
+        public static string Entity(string type, string layer, params (int Code, double Value)[] groups)
             => $"0\n{type}\n8\n{layer}\n" + string.Concat(groups.Select(g => $"{g.Code}\n{g.Value.ToString(CultureInfo.InvariantCulture)}\n"));
 
         /// <summary>删除数据文件及 WriteAtomic 留下的 .bak / .tmp。</summary>

@@ -136,6 +136,18 @@ namespace LaserQuotingApp.Tests
         }
 
         [Fact]
+        public void UnreadableVaultIndexIsReportedAndKept()
+        {
+            string indexPath = Path.Combine(_scratch, "LaserQuotingApp", "Vault", "index.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(indexPath)!);
+            byte[] damaged = Encoding.UTF8.GetBytes("不是密文的索引");
+            File.WriteAllBytes(indexPath, damaged);
+
+            Assert.Throws<InvalidDataException>(() => VaultStore.LoadIndex(VaultStore.GetKey()));
+            Assert.Equal(damaged, File.ReadAllBytes(indexPath));
+        }
+
+        [Fact]
         public void DongleCheckFailsWithoutTheViKeyLibrary()
         {
             Assert.False(ViKeyManager.CheckDevice());
