@@ -43,10 +43,10 @@ namespace LaserQuotingApp
         public AuxiliaryPage()
         {
             InitializeComponent();
-            BindModule01Materials();
-            BindModule02Materials();
-            CalculateModule01();
-            CalculateModule02();
+            BindCalcMaterials();
+            BindBendingMaterials();
+            CalculateMaterialCost();
+            CalculateBendingLimits();
             RefreshBendMatrix();
             LoadBlueprintImage();
             Loaded += (s, e) =>
@@ -61,9 +61,9 @@ namespace LaserQuotingApp
             Unloaded += (s, e) => BendDeductionLibrary.LibraryChanged -= OnBendLibraryChanged;
         }
 
-        #region 铁棍一：激光切割材料物理成本推演引擎
+        #region 激光切割材料物理成本推演引擎
 
-        private void BindModule01Materials()
+        private void BindCalcMaterials()
         {
             GlobalDatabase.LoadFromDisk();
             cmbCalcMaterial.ItemsSource = GlobalDatabase.Materials;
@@ -76,15 +76,15 @@ namespace LaserQuotingApp
 
         private void CmbCalcMaterial_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            CalculateModule01();
+            CalculateMaterialCost();
         }
 
         private void CalcModule01_TextChanged(object sender, TextChangedEventArgs e)
         {
-            CalculateModule01();
+            CalculateMaterialCost();
         }
 
-        private void CalculateModule01()
+        private void CalculateMaterialCost()
         {
             // Handlers declared in XAML can fire inside InitializeComponent before later controls
             // are assigned. Any missing control means there is nothing to update yet.
@@ -110,9 +110,9 @@ namespace LaserQuotingApp
 
         #endregion
 
-        #region 铁棍二：V 槽折弯力学极限预警引擎
+        #region V 槽折弯力学极限预警引擎
 
-        private void BindModule02Materials(BendingMaterial selectItem = null)
+        private void BindBendingMaterials(BendingMaterial selectItem = null)
         {
             GlobalDatabase.EnsureDefaultBendingMaterials();
             // The same collection instance is assigned again. Clearing ItemsSource first makes the
@@ -134,12 +134,12 @@ namespace LaserQuotingApp
 
         private void CmbBendingMaterial_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            CalculateModule02();
+            CalculateBendingLimits();
         }
 
         private void CalcModule02_TextChanged(object sender, TextChangedEventArgs e)
         {
-            CalculateModule02();
+            CalculateBendingLimits();
         }
 
         private void BtnAddBendingMaterial_Click(object sender, RoutedEventArgs e)
@@ -177,7 +177,7 @@ namespace LaserQuotingApp
             txtNewMaterialName.Text = string.Empty;
             txtNewMaterialK.Text = string.Empty;
             AddBendingMaterialOverlay.Visibility = Visibility.Collapsed;
-            BindModule02Materials(item);
+            BindBendingMaterials(item);
         }
 
         private async void BtnDeleteBendingMaterial_Click(object sender, RoutedEventArgs e)
@@ -198,10 +198,10 @@ namespace LaserQuotingApp
             // EnsureDefaultBendingMaterials puts back is also written to disk.
             GlobalDatabase.EnsureDefaultBendingMaterials();
             GlobalDatabase.SaveToDisk();
-            BindModule02Materials();
+            BindBendingMaterials();
         }
 
-        private void CalculateModule02()
+        private void CalculateBendingLimits()
         {
             if (txtRecommendedV == null || txtBendingTonnage == null || txtMinFlange == null || cmbBendingMaterial == null || txtBendingThickness == null || txtBendingLength == null)
             {
@@ -626,7 +626,7 @@ namespace LaserQuotingApp
         private void OnBendLibraryChanged()
         {
             RefreshBendMatrix();
-            CalculateModule02();
+            CalculateBendingLimits();
         }
 
         private void ShowMatrixEmpty(string message)
@@ -646,7 +646,7 @@ namespace LaserQuotingApp
             return container?.Content?.ToString() ?? box?.SelectedItem?.ToString() ?? string.Empty;
         }
 
-        #region 铁棍三：原厂底层工程蓝图防守与视觉交互
+        #region 原厂底层工程蓝图防守与视觉交互
 
         private void LoadBlueprintImage()
         {
@@ -732,7 +732,7 @@ namespace LaserQuotingApp
 
         #endregion
 
-        #region 铁棍四：试折件反推折弯系数
+        #region 试折件反推折弯系数
 
         private void OnReverseInputChanged(object sender, TextChangedEventArgs e)
         {
