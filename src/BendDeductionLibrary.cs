@@ -36,7 +36,7 @@ namespace LaserQuotingApp
         {
             // A null key or an absent angle gives null rather than throwing, and the view shows
             // that as a dash.
-            return angleKey != null && Deductions.TryGetValue(angleKey, out double v) ? v : (double?)null;
+            return angleKey != null && Deductions.TryGetValue(angleKey, out double v) ? v : null;
         }
 
         /// <summary>该角度是否经在线微调。</summary>

@@ -172,7 +172,7 @@ public static class GlobalDatabase
     public static bool LoadFromDisk()
     {
         // A legacy file is migrated before the existence check so it can be found at the new path.
-        AppPaths.MigrateLegacyFile("ProcessData.json");
+        AppPaths.MigrateLegacyFile(AppPaths.ProcessDataFileName);
         if (!File.Exists(ProcessDataPath))
             return false;
 

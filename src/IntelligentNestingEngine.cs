@@ -143,7 +143,7 @@ namespace LaserQuotingApp
             geo.Height = height;
 
             geo.CutLengthMeters = ResolveCutLengthMeters(item.CutLength, contours);
-            geo.StrictAngle = ResolveRotationConstraint(contours);
+            geo.RotationRule = ResolveRotationConstraint(contours);
             return geo;
         }
 
@@ -154,7 +154,7 @@ namespace LaserQuotingApp
         /// </summary>
         private static double ResolveCutLengthMeters(string? declaredCutLength, PathsD contours)
         {
-            const double cmPerMeter = 100.0;
+            const double mmSuspectRatio = 100.0;
 
             var measuredMeters = MeasurePerimeter(contours) / MillimetersPerMeter;
             // Measured geometry is the fallback: a missing/zero column must never reprice
@@ -165,7 +165,7 @@ namespace LaserQuotingApp
             }
 
             // 声明值超过实测值 100 倍以上时，视为毫米标注，换算到米。
-            if (measuredMeters > 0 && rawValue > measuredMeters * cmPerMeter)
+            if (measuredMeters > 0 && rawValue > measuredMeters * mmSuspectRatio)
             {
                 return rawValue / MillimetersPerMeter;
             }
@@ -209,8 +209,7 @@ namespace LaserQuotingApp
                 .ToList();
             if (rings.Count < 2) return slots;
 
-            var outerPaths = new PathsD { rings[0] };
-            var outerBounds = Clipper.GetBounds(outerPaths);
+            var outerBounds = Clipper.GetBounds(new PathsD { rings[0] });
             var outerMinX = Math.Min(outerBounds.left, outerBounds.right);
             var outerMinY = Math.Min(outerBounds.top, outerBounds.bottom);
 
@@ -239,8 +238,7 @@ namespace LaserQuotingApp
         /// </summary>
         private static HoleSlot? LargestInscribedRect(PathD ring, double cell)
         {
-            var pathsProbe = new PathsD { ring };
-            var bounds = Clipper.GetBounds(pathsProbe);
+            var bounds = Clipper.GetBounds(new PathsD { ring });
             double minX = Math.Min(bounds.left, bounds.right);
             double maxX = Math.Max(bounds.left, bounds.right);
             double minY = Math.Min(bounds.top, bounds.bottom);
@@ -395,8 +393,7 @@ namespace LaserQuotingApp
             double phase = thetaDeg % 90.0;
             if (phase < 0) phase += 90.0;
             double distFromAxis = Math.Min(phase, 90.0 - phase);
-            const double AxisTolerance = AxisAlignedToleranceDegrees;
-            if (distFromAxis <= AxisTolerance)
+            if (distFromAxis <= AxisAlignedToleranceDegrees)
             {
                 return RotationConstraint.FreeOrthogonal;
             }
@@ -721,9 +718,9 @@ namespace LaserQuotingApp
                     // The layer check is a case-insensitive substring match, so any layer whose
                     // name contains one of these words is skipped whole, including real geometry
                     // on it.
-                    string ln = ent.Layer.Name.ToLower();
-                    if (ln.Contains("dim") || ln.Contains("text") || ln.Contains("title")
-                        || ln.Contains("frame") || ln.Contains("am_bor") || ln.Contains("defpoints"))
+                    string layerName = ent.Layer.Name.ToLower();
+                    if (layerName.Contains("dim") || layerName.Contains("text") || layerName.Contains("title")
+                        || layerName.Contains("frame") || layerName.Contains("am_bor") || layerName.Contains("defpoints"))
                         continue;
 
                     string sig = "";

@@ -58,7 +58,7 @@ namespace LaserQuotingApp
         /// <summary>最小外接矩形高（mm）。</summary>
         public double Height { get; set; }
         public double CutLengthMeters { get; set; }
-        public RotationConstraint StrictAngle { get; set; }
+        public RotationConstraint RotationRule { get; set; }
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ namespace LaserQuotingApp
             {
                 List<NestedRect> rects = PlacedRectsOf(nesting, name);
                 int n = rects.Count;
-                int s = rects.Select(r => r.SheetIndex).Distinct().Count();
+                int sheetsUsed = rects.Select(r => r.SheetIndex).Distinct().Count();
                 double share = nesting.TotalRectArea > 0 ? rects.Sum(r => r.Width * r.Height) / nesting.TotalRectArea : 0;
                 int pierces = geo.Contours.Count;
 
@@ -77,7 +77,7 @@ namespace LaserQuotingApp
                     PartName = name,
                     Quantity = geo.Quantity,
                     PlacedQuantity = n,
-                    SheetsUsed = s,
+                    SheetsUsed = sheetsUsed,
                     Thickness = thickness,
                     NetWeightKg = geo.NetArea * kgPerMm2,
                     MaterialCost = quote.MaterialCost * share,
@@ -87,7 +87,7 @@ namespace LaserQuotingApp
                 };
                 part.TotalPrice = part.MaterialCost + part.CuttingCost + part.PierceCost - part.ScrapValue;
                 part.UnitPrice = n > 0 ? part.TotalPrice / n : 0;
-                part.WholeBoardAmortizedUnitPrice = n > 0 ? (s * oneBoardMaterialCost + part.CuttingCost + part.PierceCost) / n : 0;
+                part.WholeBoardAmortizedUnitPrice = n > 0 ? (sheetsUsed * oneBoardMaterialCost + part.CuttingCost + part.PierceCost) / n : 0;
 
                 // 切割 + 穿孔时长（有工艺速度时），再按件数分摊其他工时。
                 if (speed > 0)

@@ -132,7 +132,7 @@ namespace LaserQuotingApp
         private static bool ChooseOrientation(PartGeometry geo, double usableW, double usableH, double spacing, out bool rotated)
         {
             int upright = GridCount(geo.Width, geo.Height, usableW, usableH, spacing);
-            int turned = geo.StrictAngle == RotationConstraint.FreeOrthogonal
+            int turned = geo.RotationRule == RotationConstraint.FreeOrthogonal
                 ? GridCount(geo.Height, geo.Width, usableW, usableH, spacing)
                 : 0;
             rotated = turned > upright;

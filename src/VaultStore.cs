@@ -280,8 +280,7 @@ namespace LaserQuotingApp
             {
                 return list;
             }
-            var lines = File.ReadLines(LogPath);
-            foreach (var line in lines)
+            foreach (var line in File.ReadLines(LogPath))
             {
                 if (string.IsNullOrWhiteSpace(line))
                 {

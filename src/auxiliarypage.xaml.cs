@@ -756,17 +756,17 @@ namespace LaserQuotingApp
 
             // Bend deduction = the two formed flanges minus the flat length. For example, 50 + 50
             // − 96.5 = 3.5.
-            double expectBD = a + b - l;
+            double measuredBD = a + b - l;
             // This solves BD = 2(R+T) − (π/2)(R + kT) for k, with 1.5708 used as π/2. With R = 2,
             // T = 2, BD = 3.5: (8 − 3.5)/1.5708 − 2 = 0.865, divided by 2 gives k ≈ 0.432.
-            double k = (((2.0 * (r + t)) - expectBD) / 1.5708 - r) / t;
+            double k = (((2.0 * (r + t)) - measuredBD) / 1.5708 - r) / t;
             // Y = k × π/2. For the example above, Y ≈ 0.679.
             double y = k * 1.5708;
             // A k outside 0 to 1 is still shown, but marked with "*".
-            string trendPrefix = (k < 0 || k > 1) ? "* " : string.Empty;
-            txtResultBD.Text = expectBD.ToString("0.00", CultureInfo.InvariantCulture);
-            txtResultK.Text = trendPrefix + k.ToString("0.000", CultureInfo.InvariantCulture);
-            txtResultY.Text = trendPrefix + y.ToString("0.000", CultureInfo.InvariantCulture);
+            string outOfRangeMark = (k < 0 || k > 1) ? "* " : string.Empty;
+            txtResultBD.Text = measuredBD.ToString("0.00", CultureInfo.InvariantCulture);
+            txtResultK.Text = outOfRangeMark + k.ToString("0.000", CultureInfo.InvariantCulture);
+            txtResultY.Text = outOfRangeMark + y.ToString("0.000", CultureInfo.InvariantCulture);
         }
 
         #endregion

@@ -6,7 +6,7 @@ namespace LaserQuotingApp.Tests
     {
         private static PartGeometry Part(string name, int quantity, double width, double height,
             RotationConstraint rule = RotationConstraint.AxisLockedOnly, params HoleSlot[] holes)
-            => new() { Name = name, Quantity = quantity, Width = width, Height = height, StrictAngle = rule, HoleSlots = holes.ToList() };
+            => new() { Name = name, Quantity = quantity, Width = width, Height = height, RotationRule = rule, HoleSlots = holes.ToList() };
 
         [Fact]
         public void DxfPartIsCleanedConvertedAndNested()
