@@ -1,48 +1,63 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+
 namespace LaserQuotingApp
 {
-    /// <summary>保险柜列表条目视图模型：展示用，不直接持久化。</summary>
-    public sealed class VaultListItem
+    /// <summary>文本条目的增改弹窗：可编辑名称与正文，OK 返回结果。</summary>
+    public partial class VaultTextEditWindow : Window
     {
-        public VaultItem Item { get; }
+        public string ResultName { get; private set; }
 
-        public string DisplayName => Item.DisplayName;
+        public string ResultContent { get; private set; }
 
-        public string KindIcon
+        public VaultTextEditWindow(string initialName, string initialContent)
         {
-            get
+            InitializeComponent();
+            TxtName.Text = initialName ?? string.Empty;
+            TxtContent.Text = initialContent ?? string.Empty;
+            Loaded += (_, __) =>
             {
-                switch (Item.Kind)
-                {
-                    case VaultItemKind.Folder:
-                        return "📁";
-                    case VaultItemKind.Text:
-                        return "📄";
-                    default:
-                        return "🗎";
-                }
+                // 名称为空时把焦点放在名称框，否则直接进入正文编辑
+                (string.IsNullOrEmpty(TxtName.Text) ? TxtName : TxtContent).Focus();
+            };
+        }
+
+        private void BtnSave_Click(object sender, RoutedEventArgs e)
+        {
+            ResultName = string.IsNullOrWhiteSpace(TxtName.Text) ? "未命名文本" : TxtName.Text.Trim();
+            ResultContent = TxtContent.Text ?? string.Empty;
+            DialogResult = true;
+        }
+
+        private void BtnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+        }
+
+        private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ButtonState != MouseButtonState.Pressed)
+            {
+                return;
+            }
+            try
+            {
+                this.DragMove();
+            }
+            catch (InvalidOperationException)
+            {
             }
         }
 
-        public string SizeText => FormatSize(Item.SizeBytes);
-
-        public string AddedText => Item.AddedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
-
-        public VaultListItem(VaultItem item)
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Item = item;
-        }
-
-        private static string FormatSize(long bytes)
-        {
-            if (bytes < 1024)
+            // 正文框里回车是换行；其余位置回车 = 触发主按钮关闭（取消）
+            if (e.Key == Key.Enter && !TxtContent.IsKeyboardFocusWithin)
             {
-                return $"{bytes} B";
+                DialogResult = false;
+                e.Handled = true;
             }
-            if (bytes < 1024 * 1024)
-            {
-                return $"{bytes / 1024.0:0.#} KB";
-            }
-            return $"{bytes / 1024.0 / 1024.0:0.#} MB";
         }
     }
 }
